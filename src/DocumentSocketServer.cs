@@ -162,6 +162,8 @@ namespace Plugins.Socket
         public DocumentExtension()
         {
             IgnoreExtensions = true;
+            // a web page's socket carries the page's origin; browser extensions send their own, editors none
+            OriginValidator = origin => origin == null || origin.Contains("-extension://");
         }
 
         protected override void OnMessage(MessageEventArgs e)

@@ -57,6 +57,19 @@ namespace Plugins.Socket.Tests
         }
 
         [Fact]
+        public void WebPagesCannotConnectButExtensionsCan()
+        {
+            var uri = new Uri("ws://127.0.0.1:42870/manictime-document");
+            using var page = new ClientWebSocket();
+            using var extension = new ClientWebSocket();
+            page.Options.SetRequestHeader("Origin", "https://example.com");
+            extension.Options.SetRequestHeader("Origin", "chrome-extension://abcdef");
+
+            Assert.ThrowsAny<Exception>(() => page.ConnectAsync(uri, CancellationToken.None).Wait());
+            extension.ConnectAsync(uri, CancellationToken.None).Wait();
+        }
+
+        [Fact]
         public void LegacyBrowserPageIsAWebSiteFoundUnderAMappedNameAndPrivate()
         {
             Send("{\"ProcessName\":\"Chrome\",\"Url\":\"https://example.com/page?q=1\",\"Title\":\"Example\",\"IsPrivate\":true}");
