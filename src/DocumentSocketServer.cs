@@ -46,8 +46,7 @@ namespace Plugins.Socket
             if (message == null)
                 return null;
 
-            var documentInfo = GetDocument(message);
-            return documentInfo;
+            return GetDocument(message);
         }
 
         private static DocumentInfo GetDocument(BrowserMessage message)

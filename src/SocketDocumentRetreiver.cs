@@ -1,5 +1,4 @@
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
-using Plugins.Socket;
 
 namespace Plugins.Socket
 {
