@@ -11,13 +11,14 @@ namespace Plugins.Socket.Tests
     // The plug-in as the host starts it, once a process, and one extension's connection to it.
     public class PluginFixture : IDisposable
     {
+        public static readonly Uri Address = new Uri("ws://127.0.0.1:42870/manictime-document");
         public ServiceRegistry Registry { get; } = new ServiceRegistry();
         public ClientWebSocket Extension { get; } = new ClientWebSocket();
 
         public PluginFixture()
         {
             new PluginRegistrator(Registry);
-            Extension.ConnectAsync(new Uri("ws://127.0.0.1:42870/manictime-document"), CancellationToken.None).Wait();
+            Extension.ConnectAsync(Address, CancellationToken.None).Wait();
         }
 
         public void Dispose()
@@ -59,14 +60,13 @@ namespace Plugins.Socket.Tests
         [Fact]
         public void WebPagesCannotConnectButExtensionsCan()
         {
-            var uri = new Uri("ws://127.0.0.1:42870/manictime-document");
             using var page = new ClientWebSocket();
             using var extension = new ClientWebSocket();
             page.Options.SetRequestHeader("Origin", "https://example.com");
             extension.Options.SetRequestHeader("Origin", "chrome-extension://abcdef");
 
-            Assert.ThrowsAny<Exception>(() => page.ConnectAsync(uri, CancellationToken.None).Wait());
-            extension.ConnectAsync(uri, CancellationToken.None).Wait();
+            Assert.ThrowsAny<Exception>(() => page.ConnectAsync(PluginFixture.Address, CancellationToken.None).Wait());
+            extension.ConnectAsync(PluginFixture.Address, CancellationToken.None).Wait();
         }
 
         [Fact]
